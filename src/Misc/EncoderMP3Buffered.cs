@@ -84,7 +84,8 @@ namespace Un4seen.Bass.Misc
             this.OutputFile = null;
             // Sample-format flags are exclusive; Force16Bit wins over the 32-bit and 24-bit
             // options, and with none set the default format is used.
-            BASSEncode cmdLine = base.CMDLN_UseNOHEAD ? BASSEncode.BASS_ENCODE_NOHEAD : BASSEncode.BASS_ENCODE_DEFAULT;
+            // The command line is passed as UTF-16, hence UNICODE.
+            BASSEncode cmdLine = (base.CMDLN_UseNOHEAD ? BASSEncode.BASS_ENCODE_NOHEAD : BASSEncode.BASS_ENCODE_DEFAULT) | BASSEncode.BASS_UNICODE;
             if (base.Force16Bit)
             {
                 cmdLine |= BASSEncode.BASS_ENCODE_FP_16BIT;
