@@ -37,12 +37,12 @@ namespace Tests
         public static int OpenWav(int channels = 2) => Open(Wav(channels));
 
         /// <summary>
-        /// Reads the channel to its end, which hands every block to its encoders.
+        /// Reads the channel to its end, or so many 8 KB blocks, which hands them to its encoders.
         /// </summary>
-        public static void Feed(int handle)
+        public static void Feed(int handle, int blocks = int.MaxValue)
         {
             byte[] buffer = new byte[8192];
-            while (Bass.BASS_ChannelGetData(handle, buffer, buffer.Length) > 0)
+            while (blocks-- > 0 && Bass.BASS_ChannelGetData(handle, buffer, buffer.Length) > 0)
             {
             }
         }

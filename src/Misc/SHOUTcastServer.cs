@@ -450,10 +450,13 @@ namespace Un4seen.Bass.Misc
                             {
                                 while (!this._server._doStop && this._socket.Connected)
                                 {
-                                    // Waits while the reader lags more than 0xE000 bytes behind.
+                                    // A reader that lags more than 0xE000 bytes behind (the encoder
+                                    // wrote on while the request was awaited, or the client is slow)
+                                    // is moved up to 0xE000 behind again; waiting would only let the
+                                    // lag grow.
                                     while (this._socket.Connected && (this._server._mp3Encoder.ReaderPos(this._reader) > 0xe000))
                                     {
-                                        Thread.Sleep(100);
+                                        this._server._mp3Encoder.ReaderPos(this._reader, 0xe000);
                                     }
                                     num2 = timeout;
                                     while (this._socket.Connected && (this._server._mp3Encoder.IsActive && (num2 > 0)))
