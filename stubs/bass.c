@@ -53,7 +53,7 @@ char *stub_utf8(const void *text, DWORD flags)
 		if (c < 0x80) *p++ = c;
 		else {
 			int more = c < 0x800 ? 1 : c < 0x10000 ? 2 : 3;
-			*p++ = (0xF00 >> more) | (c >> (6 * more));
+			*p++ = ((0xFF00 >> (more + 1)) & 0xFF) | (c >> (6 * more)); /* 110, 1110 or 11110 */
 			while (more--) *p++ = 0x80 | ((c >> (6 * more)) & 0x3F);
 		}
 	}
