@@ -85,6 +85,16 @@ namespace Un4seen.Bass.Misc
             }
         }
 
+        /// <summary>
+        /// The bit width of the samples that the encoder gets: the channel's, but floating-point data
+        /// comes as 16-bit integers with Force16Bit, else as floatBits (the FP flag of Start).
+        /// </summary>
+        protected int InputBitwidth(int floatBits)
+        {
+            int bitwidth = this.ChannelBitwidth;
+            return bitwidth != 32 ? bitwidth : this.Force16Bit ? 16 : floatBits;
+        }
+
         private BASS_CHANNELINFO ChannelInfo
         {
             get

@@ -25,10 +25,8 @@ namespace Un4seen.Bass.Misc
         {
             get
             {
-                // floating-point data comes as 16 or 32-bit integers (the FP flags of Start)
-                int bitwidth = this.ChannelBitwidth == 32 && this.Force16Bit ? 16 : this.ChannelBitwidth;
                 return string.Format(new CultureInfo("en-US", false), "lame --quiet -r -s {0:##0.0##} --bitwidth {1}{2} - {3}",
-                    this.ChannelSampleRate / 1000f, bitwidth, base.EncoderCommandLine, this.OutputArgument);
+                    this.ChannelSampleRate / 1000f, this.InputBitwidth(32), base.EncoderCommandLine, this.OutputArgument);
             }
         }
 

@@ -69,8 +69,7 @@ namespace Un4seen.Bass.Misc
                     cmd.Append(" -m " + this.CMDLN_Mode);
                 if (this.CMDLN_UseNOHEAD)
                 {
-                    // floating-point data comes as the FP flags convert it
-                    int bitwidth = this.ChannelBitwidth != 32 ? this.ChannelBitwidth : this.Force16Bit ? 16 : this.CMDLN_UseFP_24BIT && !this.CMDLN_UseFP_32BIT ? 24 : 32;
+                    int bitwidth = this.InputBitwidth(this.CMDLN_UseFP_24BIT && !this.CMDLN_UseFP_32BIT ? 24 : 32);
                     cmd.AppendFormat(" -r -s {0} --bitwidth {1}", this.ChannelSampleRate, bitwidth);
                     // lame reads raw input as mono only with -m m, which then overrides CMDLN_Mode
                     if (this.ChannelNumChans == 1)

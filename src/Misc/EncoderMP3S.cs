@@ -51,10 +51,8 @@ namespace Un4seen.Bass.Misc
         {
             get
             {
-                // floating-point data comes as 16 or 24-bit integers (the FP flags of Start)
-                int bitwidth = this.ChannelBitwidth != 32 ? this.ChannelBitwidth : this.Force16Bit ? 16 : 24;
                 StringBuilder cmd = new StringBuilder();
-                cmd.AppendFormat("mp3sEncoder -raw {0} {1} {2}", this.ChannelSampleRate, this.ChannelNumChans, bitwidth);
+                cmd.AppendFormat("mp3sEncoder -raw {0} {1} {2}", this.ChannelSampleRate, this.ChannelNumChans, this.InputBitwidth(24));
                 if (this.MP3S_UseVBR)
                     cmd.AppendFormat(" -vbr {0}", this.MP3S_VBRQuality);
                 else
