@@ -69,7 +69,7 @@ namespace Tests
         [Fact]
         public void ServesTheStreamAndItsTitleToListeners()
         {
-            EncoderLAMEBuffered encoder = new EncoderLAMEBuffered(Audio.Open(Audio.Wav(2, seconds: 6))) { LAMEBuffered_ReaderCount = 2 };
+            EncoderLAMEBuffered encoder = new EncoderLAMEBuffered(Audio.Open(Audio.Wav(2, seconds: 8))) { LAMEBuffered_ReaderCount = 2 };
             Assert.True(encoder.Start(null, IntPtr.Zero, false));
             SHOUTcastServer server = Server(encoder);
             Assert.True(server.Connect());
@@ -95,16 +95,32 @@ namespace Tests
                 // a listener that joins the live stream and asks while the encoder writes on
                 TcpClient plain = Listen(server);
                 WaitFor(() => server.GetListeners(null) == 2);
-                Audio.Feed(encoder.ChannelHandle);
+                Audio.Feed(encoder.ChannelHandle, 40);
                 Send(plain, "GET /sid:1 HTTP/1.0\r\n\r\n");
                 (string plainHeader, byte[] plainBody) = Receive(plain, 16384);
                 Assert.EndsWith("icy-metaint:0", plainHeader);
                 Assert.DoesNotContain("StreamTitle", Latin.GetString(plainBody));
 
                 Assert.Contains("<b>Current Listeners: </b>2<br/>", server.GetStats(null));
+
+                // the first listener leaves, and the next one gets a reader of its own with the whole backlog
+                titles.Close();
+                Audio.Feed(encoder.ChannelHandle);
+                WaitFor(() => server.GetListeners(null) == 1);
+                TcpClient next = Listen(server);
+                WaitFor(() => server.GetListeners(null) == 2);
+                Thread.Sleep(200); // time for a listener that shared its reader to take the backlog
+                Send(next, "GET /sid:1 HTTP/1.0\r\n\r\n");
+                Receive(next, 0xE000);
+
                 Assert.True(server.Disconnect());
                 Assert.False(server.IsConnected);
                 Assert.False(encoder.IsActive);
+                // the listeners end, and the count with them
+                plain.GetStream().CopyTo(Stream.Null);
+                next.GetStream().CopyTo(Stream.Null);
+                Thread.Sleep(100);
+                Assert.Equal(0, server.GetListeners(null));
             }
             finally
             {
@@ -129,6 +145,16 @@ namespace Tests
             {
                 using (TcpClient client = Listen(server, "GET /stream HTTP/1.0\r\n\r\n"))
                     Assert.Equal(0, client.GetStream().Read(new byte[16], 0, 16));
+                WaitFor(() => server.GetListeners(null) == 0);
+
+                // a listener that asks once the encoder has stopped gets the header and the end
+                using (TcpClient late = Listen(server))
+                {
+                    WaitFor(() => server.GetListeners(null) == 1);
+                    Assert.True(encoder.Stop());
+                    Send(late, "GET /sid:1 HTTP/1.0\r\n\r\n");
+                    Assert.EndsWith("icy-metaint:0\r\n\r\n", new StreamReader(late.GetStream(), Latin).ReadToEnd());
+                }
                 WaitFor(() => server.GetListeners(null) == 0);
             }
             finally

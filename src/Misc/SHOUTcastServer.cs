@@ -22,6 +22,7 @@ namespace Un4seen.Bass.Misc
         private IBaseBufferedEncoder _mp3Encoder;
         private bool _isStarted;
         private int _listenerCount;
+        private readonly System.Collections.Generic.List<int> _readers = new System.Collections.Generic.List<int>();
         private System.Net.Sockets.Socket _serverSocket;
         private Thread _serverAcceptThread;
         private volatile bool _doStop;
@@ -157,17 +158,28 @@ namespace Un4seen.Bass.Misc
                 while (!this._doStop)
                 {
                     System.Net.Sockets.Socket accepted = this._serverSocket.Accept();
-                    // The current listener count doubles as the reader index, so readers are
-                    // numbered 0 to NetworkClients - 1 as long as disconnects keep the count in
-                    // step.
+                    // A new listener takes the lowest reader index that no other listener holds,
+                    // so readers are numbered 0 to NetworkClients - 1.
                     if (this._listenerCount < this.NetworkClients)
                     {
-                        ListenerConnection env = new ListenerConnection(accepted, this._listenerCount, this);
+                        int reader = 0;
+                        lock (this._readers)
+                        {
+                            while (this._readers.Contains(reader))
+                            {
+                                reader++;
+                            }
+                        }
+                        ListenerConnection env = new ListenerConnection(accepted, reader, this);
                         // A stop may be requested while Accept was blocked; the socket is then
                         // dropped without taking a slot.
                         if (!this._doStop)
                         {
-                            this._listenerCount++;
+                            lock (this._readers)
+                            {
+                                this._readers.Add(reader);
+                                this._listenerCount++;
+                            }
                             new Thread(new ThreadStart(env.Run)) { Priority = ThreadPriority.BelowNormal }.Start();
                         }
                         else
@@ -242,10 +254,19 @@ namespace Un4seen.Bass.Misc
                 }
             }
             this._serverAcceptThread = null;
-            // The count is reset here even though listener threads still running will decrement it
-            // when they end.
-            this._listenerCount = 0;
             return true;
+        }
+
+        /// <summary>
+        /// A listener that ends gives back its reader index and its place in the count.
+        /// </summary>
+        private void ReleaseReader(int reader)
+        {
+            lock (this._readers)
+            {
+                this._readers.Remove(reader);
+                this._listenerCount--;
+            }
         }
 
         public override int GetListeners(string password)
@@ -399,7 +420,7 @@ namespace Un4seen.Bass.Misc
                     catch
                     {
                     }
-                    this._server._listenerCount--;
+                    this._server.ReleaseReader(this._reader);
                 }
                 else
                 {
@@ -421,7 +442,7 @@ namespace Un4seen.Bass.Misc
                         this._remoteEndPoint = null;
                     }
                     // Only GET requests that carry "sid:" are served; every rejected path must
-                    // decrement the count taken in the accept thread.
+                    // give back the reader and count taken in the accept thread.
                     if ((this._remoteEndPoint == null) || ((num3 < 0) || (client.Substring(0, 3).ToUpper() != "GET")))
                     {
                         try
@@ -431,7 +452,7 @@ namespace Un4seen.Bass.Misc
                         catch
                         {
                         }
-                        this._server._listenerCount--;
+                        this._server.ReleaseReader(this._reader);
                     }
                     else
                     {
@@ -491,6 +512,12 @@ namespace Un4seen.Bass.Misc
                                         }
                                         num2 -= length;
                                     }
+                                    // A stopped encoder ends the stream; no title follows the
+                                    // unfinished block.
+                                    if (!this._server._mp3Encoder.IsActive)
+                                    {
+                                        break;
+                                    }
                                     if (this._socket.Connected && (this._metaInterval > 0))
                                     {
                                         string s = "StreamTitle='" + this._server.SongTitle + "';";
@@ -537,7 +564,7 @@ namespace Un4seen.Bass.Misc
                         catch
                         {
                         }
-                        this._server._listenerCount--;
+                        this._server.ReleaseReader(this._reader);
                     }
                 }
             }
@@ -588,11 +615,11 @@ namespace Un4seen.Bass.Misc
                 try
                 {
                     int num2 = 0;
-                    while (this._socket.Connected && (num < length))
+                    while (this._socket.Connected && (num2 < length))
                     {
                         num = this._socket.Send(bytes, num2, length - num2, SocketFlags.None);
                         num2 += num;
-                        if ((this._socket.Connected && (num < length)) && (num < length))
+                        if (this._socket.Connected && (num2 < length))
                         {
                             Thread.Sleep(20);
                         }
