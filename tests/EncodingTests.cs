@@ -33,9 +33,7 @@ namespace Tests
             ENCODEPROCEX proc = (handle, chan, buffer, length, offset, user) =>
             {
                 Assert.Equal(received.Length, offset);
-                byte[] data = new byte[length];
-                Marshal.Copy(buffer, data, 0, length);
-                received.Write(data, 0, length);
+                Append(received, buffer, length);
             };
             encoder = BassEnc_Aac.BASS_Encode_AAC_Start(channel, "", BASSEncode.BASS_ENCODE_DEFAULT, proc, IntPtr.Zero);
             Audio.Feed(channel);
@@ -43,6 +41,13 @@ namespace Tests
             GC.KeepAlive(proc);
             Assert.True(received.Length > 1000);
             Assert.Equal(0xFF, received.GetBuffer()[0]);
+        }
+
+        static void Append(MemoryStream received, IntPtr buffer, int length)
+        {
+            byte[] data = new byte[length];
+            Marshal.Copy(buffer, data, 0, length);
+            received.Write(data, 0, length);
         }
 
         [Fact]
@@ -69,7 +74,7 @@ namespace Tests
         }
 
         [Fact]
-        public void BassEncMp3WritesAFileAndRunsOnceAtATime()
+        public void BassEncMp3WritesAFileOrToTheProcAndRunsOnceAtATime()
         {
             EncoderBassEnc_Mp3 mp3 = new EncoderBassEnc_Mp3(Audio.OpenWav()) { OutputFile = Output(".mp3") };
             Assert.True(mp3.Start(null, IntPtr.Zero, false));
@@ -79,6 +84,15 @@ namespace Tests
             Assert.True(mp3.Stop());
             Assert.False(mp3.IsActive);
             Assert.True(Audio.IsMp3(File.ReadAllBytes(mp3.OutputFile)));
+
+            // without an output file the encoded data goes to the proc
+            MemoryStream received = new MemoryStream();
+            ENCODEPROC proc = (handle, chan, buffer, length, user) => Append(received, buffer, length);
+            mp3 = new EncoderBassEnc_Mp3(Audio.OpenWav());
+            Assert.True(mp3.Start(proc, IntPtr.Zero, false));
+            Audio.Feed(mp3.ChannelHandle);
+            Assert.True(mp3.Stop());
+            Assert.True(received.Length > 10000 && Audio.IsMp3(received.ToArray()));
         }
 
         [Fact]

@@ -261,10 +261,16 @@ namespace Un4seen.Bass.Misc
             get
             {
                 // The version value is discarded: the call only proves the add-on library can be
-                // loaded, so a missing library surfaces as an exception from this getter rather
-                // than a false result.
-                BassEnc_Mp3.BASS_Encode_MP3_GetVersion();
-                return true;
+                // loaded, and a library that is missing or fails to load gives false.
+                try
+                {
+                    BassEnc_Mp3.BASS_Encode_MP3_GetVersion();
+                    return true;
+                }
+                catch
+                {
+                    return false;
+                }
             }
         }
 
@@ -340,10 +346,13 @@ namespace Un4seen.Bass.Misc
 
         #region encoder setup
 
+        [NonSerialized]
+        private ENCODEPROCEX _procEx;
+
         /// <summary>
         /// Starts the encoder.
         /// </summary>
-        /// <param name="proc">The callback function (not used by this encoder).</param>
+        /// <param name="proc">The callback function that receives the encoded data when no output file is set.</param>
         /// <param name="user">The user.</param>
         /// <param name="paused">Start encoding data paused.</param>
         /// <returns></returns>
@@ -362,10 +371,14 @@ namespace Un4seen.Bass.Misc
             if (this.UseAsyncQueue)
                 flags |= BASSEncode.BASS_ENCODE_QUEUE;
 
-            // Without an output file the encoded data goes to the encoder's callback path; the
-            // proc argument is not forwarded, and user is only used on this path.
+            // Without an output file the encoded data goes to proc, which the add-on calls with an
+            // offset that proc does not take; user is only used on this path. The wrapper stays
+            // referenced while the encoder may call it.
             if (string.IsNullOrEmpty(this.OutputFile))
-                this.EncoderHandle = BassEnc_Mp3.BASS_Encode_MP3_Start(this.ChannelHandle, this.EncoderCommandLine, flags, null, user);
+            {
+                this._procEx = (proc == null) ? null : new ENCODEPROCEX((handle, channel, buffer, length, offset, u) => proc(handle, channel, buffer, length, u));
+                this.EncoderHandle = BassEnc_Mp3.BASS_Encode_MP3_Start(this.ChannelHandle, this.EncoderCommandLine, flags, this._procEx, user);
+            }
             else
                 this.EncoderHandle = BassEnc_Mp3.BASS_Encode_MP3_StartFile(this.ChannelHandle, this.EncoderCommandLine, flags, this.OutputFile);
 
