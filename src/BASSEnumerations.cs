@@ -68,7 +68,7 @@ public enum BASSDSPType
 	/// <summary>
 	/// Split channel - process N channels.
 	/// </summary>
-	BASS_DSP_MONO_N = 0xF4240,
+	BASS_DSP_MONO_N = 0x1000000,
 	/// <summary>
 	/// Split channel - process N channels.
 	/// </summary>
