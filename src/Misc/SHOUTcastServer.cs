@@ -41,7 +41,7 @@ namespace Un4seen.Bass.Misc
             this.StreamDescription = "BASS Audio Source";
             this.StreamGenre = "";
             this.StreamUrl = "";
-            this.NetworkPort = 0x1f40;
+            this.NetworkPort = 8000;
             this.NetworkClients = 1;
             if (encoder == null)
             {
@@ -129,8 +129,8 @@ namespace Un4seen.Bass.Misc
             }
             catch (SocketException exception)
             {
-                // 0x2714 is the WinSock code for a blocking call interrupted by a close.
-                if ((exception.ErrorCode != 0x2714) && (exception.SocketErrorCode == SocketError.AddressAlreadyInUse))
+                // 10004 is the WinSock code for a blocking call interrupted by a close.
+                if ((exception.ErrorCode != 10004) && (exception.SocketErrorCode == SocketError.AddressAlreadyInUse))
                 {
                     this._serverSocket.Close(200);
                     this._serverSocket = null;
@@ -139,10 +139,10 @@ namespace Un4seen.Bass.Misc
                 base.LastErrorMessage = exception.Message;
                 return false;
             }
-            catch (Exception exception2)
+            catch (Exception exception)
             {
                 base.LastError = StreamingServer.STREAMINGERROR.Error_CreatingConnection;
-                base.LastErrorMessage = exception2.Message;
+                base.LastErrorMessage = exception.Message;
                 return false;
             }
         }
@@ -170,7 +170,7 @@ namespace Un4seen.Bass.Misc
                                 reader++;
                             }
                         }
-                        ListenerConnection env = new ListenerConnection(accepted, reader, this);
+                        ListenerConnection connection = new ListenerConnection(accepted, reader, this);
                         // A stop may be requested while Accept was blocked; the socket is then
                         // dropped without taking a slot.
                         if (!this._doStop)
@@ -180,7 +180,7 @@ namespace Un4seen.Bass.Misc
                                 this._readers.Add(reader);
                                 this._listenerCount++;
                             }
-                            new Thread(new ThreadStart(env.Run)) { Priority = ThreadPriority.BelowNormal }.Start();
+                            new Thread(new ThreadStart(connection.Run)) { Priority = ThreadPriority.BelowNormal }.Start();
                         }
                         else
                         {
@@ -229,8 +229,8 @@ namespace Un4seen.Bass.Misc
             }
             if (this._serverAcceptThread != null)
             {
-                int num = 10;
-                while ((num-- > 0) && this._serverAcceptThread.IsAlive)
+                int tries = 10;
+                while ((tries-- > 0) && this._serverAcceptThread.IsAlive)
                 {
                     Thread.Sleep(100);
                 }
@@ -247,8 +247,8 @@ namespace Un4seen.Bass.Misc
             }
             if (this._serverAcceptThread != null)
             {
-                int num2 = 20;
-                while ((num2-- > 0) && this._serverAcceptThread.IsAlive)
+                int tries = 20;
+                while ((tries-- > 0) && this._serverAcceptThread.IsAlive)
                 {
                     Thread.Sleep(100);
                 }
@@ -370,10 +370,9 @@ namespace Un4seen.Bass.Misc
             public ListenerConnection(Socket socket, int readerIndex, SHOUTcastServer parent)
             {
                 // 8192 audio bytes between metadata blocks, the value announced in icy-metaint.
-                this._metaInterval = 0x2000;
-                this._reader = -1;
+                this._metaInterval = 8192;
                 // Header and request text use Windows code page 1252.
-                this._encoding = Encoding.GetEncoding(0x4e4);
+                this._encoding = Encoding.GetEncoding(1252);
                 this.Created = DateTime.Now;
                 this._socket = socket;
                 this._reader = readerIndex;
@@ -385,17 +384,17 @@ namespace Un4seen.Bass.Misc
 
             public void Run()
             {
-                string client = string.Empty;
+                string request = string.Empty;
                 // Polls every 100 ms for up to 5 s until request bytes arrive; the first non-empty
                 // receive is taken as the whole request.
-                for (DateTime time = DateTime.Now; this._socket.Connected && (DateTime.Now.Subtract(time) <= TimeSpan.FromSeconds(5.0)); Thread.Sleep(0x64))
+                for (DateTime time = DateTime.Now; this._socket.Connected && (DateTime.Now.Subtract(time) <= TimeSpan.FromSeconds(5.0)); Thread.Sleep(100))
                 {
                     try
                     {
                         byte[] buffer = new byte[this._socket.Available];
                         if (this._socket.Receive(buffer, 0, buffer.Length, SocketFlags.None) > 0)
                         {
-                            client = this._encoding.GetString(buffer);
+                            request = this._encoding.GetString(buffer);
                             break;
                         }
                     }
@@ -424,17 +423,17 @@ namespace Un4seen.Bass.Misc
                 }
                 else
                 {
-                    int num3 = -1;
+                    int sidIndex = -1;
                     string sid = "1";
                     try
                     {
                         this._remoteEndPoint = this._socket.RemoteEndPoint as IPEndPoint;
-                        if (!string.IsNullOrEmpty(client) && (client.Length >= 12))
+                        if (!string.IsNullOrEmpty(request) && (request.Length >= 12))
                         {
                             // Needs "sid:" plus four more characters; if it is absent, Substring
                             // throws and the catch clears the endpoint, which rejects the client.
-                            num3 = client.IndexOf("sid:");
-                            sid = client.Substring(num3, 8);
+                            sidIndex = request.IndexOf("sid:");
+                            sid = request.Substring(sidIndex, 8);
                         }
                     }
                     catch
@@ -443,7 +442,7 @@ namespace Un4seen.Bass.Misc
                     }
                     // Only GET requests that carry "sid:" are served; every rejected path must
                     // give back the reader and count taken in the accept thread.
-                    if ((this._remoteEndPoint == null) || ((num3 < 0) || (client.Substring(0, 3).ToUpper() != "GET")))
+                    if ((this._remoteEndPoint == null) || ((sidIndex < 0) || (request.Substring(0, 3).ToUpper() != "GET")))
                     {
                         try
                         {
@@ -458,13 +457,13 @@ namespace Un4seen.Bass.Misc
                     {
                         // Without an icy-metadata request no title blocks are sent, and metaint 0
                         // is announced in the header.
-                        if ((client.ToLower().IndexOf("icy-metadata:1") < 0) && (client.ToLower().IndexOf("icy-metadata: 1") < 0))
+                        if ((request.ToLower().IndexOf("icy-metadata:1") < 0) && (request.ToLower().IndexOf("icy-metadata: 1") < 0))
                         {
                             this._metaInterval = 0;
                         }
-                        int timeout = (this._metaInterval == 0) ? 0x2000 : this._metaInterval;
-                        int num2 = timeout;
-                        byte[] src = new byte[0x200];
+                        int blockSize = (this._metaInterval == 0) ? 8192 : this._metaInterval;
+                        int bytesLeft = blockSize;
+                        byte[] src = new byte[512];
                         if (this._socket.Connected && this.SendIcyHeader(sid))
                         {
                             try
@@ -479,14 +478,14 @@ namespace Un4seen.Bass.Misc
                                     {
                                         this._server._mp3Encoder.ReaderPos(this._reader, 0xe000);
                                     }
-                                    num2 = timeout;
-                                    while (this._socket.Connected && (this._server._mp3Encoder.IsActive && (num2 > 0)))
+                                    bytesLeft = blockSize;
+                                    while (this._socket.Connected && (this._server._mp3Encoder.IsActive && (bytesLeft > 0)))
                                     {
                                         // Reads fixed 512-byte chunks; a short read closes the
-                                        // connection, so exactly timeout bytes go out between
+                                        // connection, so exactly blockSize bytes go out between
                                         // title blocks.
-                                        int length = this._server._mp3Encoder.Read(src, 0x200, this._reader, 0);
-                                        if (length != 0x200)
+                                        int length = this._server._mp3Encoder.Read(src, 512, this._reader, 0);
+                                        if (length != 512)
                                         {
                                             try
                                             {
@@ -510,7 +509,7 @@ namespace Un4seen.Bass.Misc
                                                 break;
                                             }
                                         }
-                                        num2 -= length;
+                                        bytesLeft -= length;
                                     }
                                     // A stopped encoder ends the stream; no title follows the
                                     // unfinished block.
@@ -523,13 +522,13 @@ namespace Un4seen.Bass.Misc
                                         string s = "StreamTitle='" + this._server.SongTitle + "';";
                                         // ICY metadata is padded to a multiple of 16 bytes; e.g. a
                                         // 30-byte title string gives 32 bytes.
-                                        int num4 = (((this._server.ForceUTF8TitleUpdates ? Encoding.UTF8.GetByteCount(s) : this._encoding.GetByteCount(s)) / 0x10) + 1) * 0x10;
-                                        int count = num4 + 1;
+                                        int paddedLength = (((this._server.ForceUTF8TitleUpdates ? Encoding.UTF8.GetByteCount(s) : this._encoding.GetByteCount(s)) / 16) + 1) * 16;
+                                        int count = paddedLength + 1;
                                         byte[] bytes = new byte[count];
                                         // The leading byte gives the block length in 16-byte
                                         // units; the zero padding after the text is left by the
                                         // new array.
-                                        bytes[0] = (byte)(count / 0x10);
+                                        bytes[0] = (byte)(count / 16);
                                         if (this._server.ForceUTF8TitleUpdates)
                                         {
                                             Encoding.UTF8.GetBytes(s, 0, s.Length, bytes, 1);
@@ -611,15 +610,15 @@ namespace Un4seen.Bass.Misc
             /// </summary>
             private bool SendBytes(byte[] bytes, int length)
             {
-                int num = 0;
+                int sent = 0;
                 try
                 {
-                    int num2 = 0;
-                    while (this._socket.Connected && (num2 < length))
+                    int total = 0;
+                    while (this._socket.Connected && (total < length))
                     {
-                        num = this._socket.Send(bytes, num2, length - num2, SocketFlags.None);
-                        num2 += num;
-                        if (this._socket.Connected && (num2 < length))
+                        sent = this._socket.Send(bytes, total, length - total, SocketFlags.None);
+                        total += sent;
+                        if (this._socket.Connected && (total < length))
                         {
                             Thread.Sleep(20);
                         }
@@ -627,9 +626,9 @@ namespace Un4seen.Bass.Misc
                 }
                 catch
                 {
-                    num = 0;
+                    sent = 0;
                 }
-                return (num > 0);
+                return (sent > 0);
             }
         }
     }
