@@ -35,9 +35,9 @@ namespace Un4seen.Bass.Misc
             {
                 length = buffer.Length - offset;
             }
-            fixed (byte* numRef = buffer)
+            fixed (byte* pointer = buffer)
             {
-                return this._ebh.Read(numRef, length, reader, offset);
+                return this._ebh.Read(pointer, length, reader, offset);
             }
         }
 
@@ -68,7 +68,7 @@ namespace Un4seen.Bass.Misc
 
         public override string SettingsString()
         {
-            return string.Format("{0} - Buffer: {1}kbps - Readers: {2} - Preset: {3} {4}", new object[] { this.LAME_UseVBR ? "VBR" : "ABR", this.EffectiveBitrate, this.LAMEBuffered_ReaderCount, this.LAME_Mode, this.LAME_UseVBR ? this.LAME_VBRQuality.ToString() : "" }).Trim();
+            return string.Format("{0} - Buffer: {1}kbps - Readers: {2} - Preset: {3} {4}", this.LAME_UseVBR ? "VBR" : "ABR", this.EffectiveBitrate, this.LAMEBuffered_ReaderCount, this.LAME_Mode, this.LAME_UseVBR ? this.LAME_VBRQuality.ToString() : "").Trim();
         }
 
         public override bool Start(ENCODEPROC proc, IntPtr user, bool paused)
@@ -84,31 +84,31 @@ namespace Un4seen.Bass.Misc
             this.OutputFile = null;
             // NOHEAD is needed because a raw MP3 stream has no WAV header; the command line is
             // passed as UTF-16, hence UNICODE.
-            BASSEncode cmdLine = BASSEncode.BASS_ENCODE_NOHEAD | BASSEncode.BASS_UNICODE;
+            BASSEncode flags = BASSEncode.BASS_ENCODE_NOHEAD | BASSEncode.BASS_UNICODE;
             if (base.Force16Bit)
             {
-                cmdLine |= BASSEncode.BASS_ENCODE_FP_16BIT;
+                flags |= BASSEncode.BASS_ENCODE_FP_16BIT;
             }
             else
             {
-                cmdLine |= BASSEncode.BASS_ENCODE_FP_32BIT;
+                flags |= BASSEncode.BASS_ENCODE_FP_32BIT;
             }
             if (paused)
             {
-                cmdLine |= BASSEncode.BASS_ENCODE_PAUSE;
+                flags |= BASSEncode.BASS_ENCODE_PAUSE;
             }
             if (base.NoLimit)
             {
-                cmdLine |= BASSEncode.BASS_ENCODE_CAST_NOLIMIT;
+                flags |= BASSEncode.BASS_ENCODE_CAST_NOLIMIT;
             }
             if (base.UseAsyncQueue)
             {
-                cmdLine |= BASSEncode.BASS_ENCODE_QUEUE;
+                flags |= BASSEncode.BASS_ENCODE_QUEUE;
             }
-            IntPtr source = Marshal.StringToHGlobalUni(base.EncoderCommandLine);
-            this.EncoderHandle = this._ebh.Start(base.ChannelHandle, source, (int) cmdLine);
+            IntPtr commandLine = Marshal.StringToHGlobalUni(base.EncoderCommandLine);
+            this.EncoderHandle = this._ebh.Start(base.ChannelHandle, commandLine, (int) flags);
             // The native copy of the command line is freed right after Start returns.
-            Marshal.FreeHGlobal(source);
+            Marshal.FreeHGlobal(commandLine);
             return (this.EncoderHandle != 0);
         }
 

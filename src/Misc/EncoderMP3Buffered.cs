@@ -35,9 +35,9 @@ namespace Un4seen.Bass.Misc
             {
                 length = buffer.Length - offset;
             }
-            fixed (byte* numRef = buffer)
+            fixed (byte* pointer = buffer)
             {
-                return this._ebh.Read(numRef, length, reader, offset);
+                return this._ebh.Read(pointer, length, reader, offset);
             }
         }
 
@@ -68,7 +68,7 @@ namespace Un4seen.Bass.Misc
 
         public override string SettingsString()
         {
-            return string.Format("{0} - Buffer: {1}kbps - Readers: {2} - Options: {3} - Quality: {4} - Mode: {5}", new object[] { base.CMDLN_UseVBR ? "VBR" : "ABR", this.EffectiveBitrate, this.MP3Buffered_ReaderCount, base.CMDLN_Option, base.CMDLN_Quality, base.CMDLN_Mode }).Trim();
+            return string.Format("{0} - Buffer: {1}kbps - Readers: {2} - Options: {3} - Quality: {4} - Mode: {5}", base.CMDLN_UseVBR ? "VBR" : "ABR", this.EffectiveBitrate, this.MP3Buffered_ReaderCount, base.CMDLN_Option, base.CMDLN_Quality, base.CMDLN_Mode).Trim();
         }
 
         public override bool Start(ENCODEPROC proc, IntPtr user, bool paused)
@@ -85,35 +85,35 @@ namespace Un4seen.Bass.Misc
             // Sample-format flags are exclusive; Force16Bit wins over the 32-bit and 24-bit
             // options, and with none set the default format is used.
             // The command line is passed as UTF-16, hence UNICODE.
-            BASSEncode cmdLine = (base.CMDLN_UseNOHEAD ? BASSEncode.BASS_ENCODE_NOHEAD : BASSEncode.BASS_ENCODE_DEFAULT) | BASSEncode.BASS_UNICODE;
+            BASSEncode flags = (base.CMDLN_UseNOHEAD ? BASSEncode.BASS_ENCODE_NOHEAD : BASSEncode.BASS_ENCODE_DEFAULT) | BASSEncode.BASS_UNICODE;
             if (base.Force16Bit)
             {
-                cmdLine |= BASSEncode.BASS_ENCODE_FP_16BIT;
+                flags |= BASSEncode.BASS_ENCODE_FP_16BIT;
             }
             else if (base.CMDLN_UseFP_32BIT)
             {
-                cmdLine |= BASSEncode.BASS_ENCODE_FP_32BIT;
+                flags |= BASSEncode.BASS_ENCODE_FP_32BIT;
             }
             else if (base.CMDLN_UseFP_24BIT)
             {
-                cmdLine |= BASSEncode.BASS_ENCODE_FP_24BIT;
+                flags |= BASSEncode.BASS_ENCODE_FP_24BIT;
             }
             if (paused)
             {
-                cmdLine |= BASSEncode.BASS_ENCODE_PAUSE;
+                flags |= BASSEncode.BASS_ENCODE_PAUSE;
             }
             if (base.NoLimit)
             {
-                cmdLine |= BASSEncode.BASS_ENCODE_CAST_NOLIMIT;
+                flags |= BASSEncode.BASS_ENCODE_CAST_NOLIMIT;
             }
             if (base.UseAsyncQueue)
             {
-                cmdLine |= BASSEncode.BASS_ENCODE_QUEUE;
+                flags |= BASSEncode.BASS_ENCODE_QUEUE;
             }
-            IntPtr source = Marshal.StringToHGlobalUni(base.EncoderCommandLine);
-            this.EncoderHandle = this._ebh.Start(base.ChannelHandle, source, (int) cmdLine);
+            IntPtr commandLine = Marshal.StringToHGlobalUni(base.EncoderCommandLine);
+            this.EncoderHandle = this._ebh.Start(base.ChannelHandle, commandLine, (int) flags);
             // The native command-line string is freed once Start has copied it.
-            Marshal.FreeHGlobal(source);
+            Marshal.FreeHGlobal(commandLine);
             return (this.EncoderHandle != 0);
         }
 

@@ -34,9 +34,9 @@ namespace Un4seen.Bass.Misc
             {
                 length = buffer.Length - offset;
             }
-            fixed (byte* numRef = buffer)
+            fixed (byte* pointer = buffer)
             {
-                return this._ebh.Read(numRef, length, reader, offset);
+                return this._ebh.Read(pointer, length, reader, offset);
             }
         }
 
@@ -67,7 +67,7 @@ namespace Un4seen.Bass.Misc
 
         public override string SettingsString()
         {
-            return string.Format("{0} - Buffer: {1}kbps - Readers: {2} - Options: {3} - Quality: {4} - Mode: {5}", new object[] { base.MP3S_UseVBR ? "VBR" : "ABR", this.EffectiveBitrate, this.MP3SBuffered_ReaderCount, base.MP3S_Mono ? "5" : "4", base.MP3S_Quality ? "2" : "1", base.MP3S_UseVBR ? base.MP3S_VBRQuality.ToString() : "" }).Trim();
+            return string.Format("{0} - Buffer: {1}kbps - Readers: {2} - Options: {3} - Quality: {4} - Mode: {5}", base.MP3S_UseVBR ? "VBR" : "ABR", this.EffectiveBitrate, this.MP3SBuffered_ReaderCount, base.MP3S_Mono ? "5" : "4", base.MP3S_Quality ? "2" : "1", base.MP3S_UseVBR ? base.MP3S_VBRQuality.ToString() : "").Trim();
         }
 
         public override bool Start(ENCODEPROC proc, IntPtr user, bool paused)
@@ -81,32 +81,32 @@ namespace Un4seen.Bass.Misc
             this.InputFile = null;
             this.OutputFile = null;
             // Raw MP3 without a WAV header; the command line is UTF-16, hence UNICODE.
-            BASSEncode cmdLine = BASSEncode.BASS_ENCODE_NOHEAD | BASSEncode.BASS_UNICODE;
+            BASSEncode flags = BASSEncode.BASS_ENCODE_NOHEAD | BASSEncode.BASS_UNICODE;
             if (base.Force16Bit)
             {
-                cmdLine |= BASSEncode.BASS_ENCODE_FP_16BIT;
+                flags |= BASSEncode.BASS_ENCODE_FP_16BIT;
             }
             else
             {
                 // 24-bit samples are sent unless 16-bit output is forced.
-                cmdLine |= BASSEncode.BASS_ENCODE_FP_24BIT;
+                flags |= BASSEncode.BASS_ENCODE_FP_24BIT;
             }
             if (paused)
             {
-                cmdLine |= BASSEncode.BASS_ENCODE_PAUSE;
+                flags |= BASSEncode.BASS_ENCODE_PAUSE;
             }
             if (base.NoLimit)
             {
-                cmdLine |= BASSEncode.BASS_ENCODE_CAST_NOLIMIT;
+                flags |= BASSEncode.BASS_ENCODE_CAST_NOLIMIT;
             }
             if (base.UseAsyncQueue)
             {
-                cmdLine |= BASSEncode.BASS_ENCODE_QUEUE;
+                flags |= BASSEncode.BASS_ENCODE_QUEUE;
             }
-            IntPtr source = Marshal.StringToHGlobalUni(base.EncoderCommandLine);
-            this.EncoderHandle = this._ebh.Start(base.ChannelHandle, source, (int) cmdLine);
+            IntPtr commandLine = Marshal.StringToHGlobalUni(base.EncoderCommandLine);
+            this.EncoderHandle = this._ebh.Start(base.ChannelHandle, commandLine, (int) flags);
             // The unmanaged command-line copy is released after Start.
-            Marshal.FreeHGlobal(source);
+            Marshal.FreeHGlobal(commandLine);
             return (this.EncoderHandle != 0);
         }
 
