@@ -93,7 +93,7 @@ namespace Un4seen.Bass
 		{
 			// Blocks are addressed by adding the index to the base tag value, so index 0 is the
 			// first block; a null return means no block at that index.
-			IntPtr p = Bass.BASS_ChannelGetTags(handle, (BASSTag)(BASSTag.BASS_TAG_FLAC_METADATA + index));
+			IntPtr p = Bass.BASS_ChannelGetTags(handle, BASSTag.BASS_TAG_FLAC_METADATA + index);
 			if (p == IntPtr.Zero)
 			{
 				return null;

@@ -532,7 +532,7 @@ namespace Un4seen.Bass.Misc
                     // the format drops trailing zeros after the decimal point and keeps at least
                     // one integer digit. The en-US culture keeps the decimal separator a point on
                     // machines whose culture uses a comma.
-                    options.Append(string.Format(_ci, " --resample {0:##0.0##}", (float)this.LAME_TargetSampleRate / (float)1000));
+                    options.Append(string.Format(_ci, " --resample {0:##0.0##}", this.LAME_TargetSampleRate / 1000f));
                 }
 
                 // add tag options here
