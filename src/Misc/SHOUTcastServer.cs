@@ -484,8 +484,8 @@ namespace Un4seen.Bass.Misc
                                         // Reads fixed 512-byte chunks; a short read closes the
                                         // connection, so exactly blockSize bytes go out between
                                         // title blocks.
-                                        int length = this._server._mp3Encoder.Read(src, 512, this._reader, 0);
-                                        if (length != 512)
+                                        int length = this._server._mp3Encoder.Read(src, src.Length, this._reader, 0);
+                                        if (length != src.Length)
                                         {
                                             try
                                             {
